@@ -27,7 +27,7 @@ namespace WDFExtracter
             _HashList = new Dictionary<uint, string>();
             if (Target == string.Empty)
             {
-                foreach (string FilePath in Directory.GetFiles(Extracter.ConquerFolder + "\\ani"))
+                foreach (string FilePath in Directory.GetFiles(Extracter.ConquerFolder + System.IO.Path.DirectorySeparatorChar + "ani"))
                 {
                     FileStream fstream = new FileStream(FilePath, FileMode.Open);
                     TextReader reader = new StreamReader(fstream);
@@ -54,7 +54,7 @@ namespace WDFExtracter
                 }
 
                 //Parse Other Files and Folders
-                foreach (string FilePath in Directory.GetFiles(Extracter.ConquerFolder + "\\ini"))
+                foreach (string FilePath in Directory.GetFiles(Extracter.ConquerFolder + System.IO.Path.DirectorySeparatorChar + "ini"))
                 {
                     if (FilePath.EndsWith("3DEffectObj.ini") || FilePath.EndsWith("3dmotion.ini") || FilePath.EndsWith("3dobj.ini") ||
                     FilePath.EndsWith("3dtexture.ini") || FilePath.EndsWith("WeaponMotion.ini"))
@@ -114,13 +114,13 @@ namespace WDFExtracter
         public static void Extract(string Target, string Path, bool Overwrite, ExtractMode Mode)
         {
             string str = Path;
-            string[] Value = str.Split('\\');
+            string[] Value = str.Split(System.IO.Path.DirectorySeparatorChar);
             FileStream fstream = null;
             if (Mode == ExtractMode.WDF) ConquerFolder = Path.Remove(Path.Length - Value[Value.Length - 1].Length);
             else ConquerFolder = Path.Remove(Path.Length - Value[Value.Length - 1].Length - Value[Value.Length - 2].Length - 1);
             if (Mode == ExtractMode.WDF) { fstream = new FileStream(Path, FileMode.Open); PrepareHashList(string.Empty, Mode); }
-            else if (Mode == ExtractMode.ANI) { fstream = new FileStream(ConquerFolder + "\\data.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
-            else if (Mode == ExtractMode.INI) { fstream = new FileStream(ConquerFolder + "\\c3.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
+            else if (Mode == ExtractMode.ANI) { fstream = new FileStream(ConquerFolder + System.IO.Path.DirectorySeparatorChar + "data.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
+            else if (Mode == ExtractMode.INI) { fstream = new FileStream(ConquerFolder + System.IO.Path.DirectorySeparatorChar + "c3.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
             BinaryReader br = new BinaryReader(fstream);
             //File Header
             FileHeader fh = new FileHeader();
@@ -160,21 +160,21 @@ namespace WDFExtracter
                     if (!IsInsideTarget(Target, szPath)) continue;
                     string[] szHashPath = szPath.Split('/');
                     string szFolder = szPath.Remove(szPath.Length - szHashPath[szHashPath.Length - 1].Length);
-                    if (!Directory.Exists(Target + "\\" + szFolder))
+                    if (!Directory.Exists(Target + System.IO.Path.DirectorySeparatorChar + szFolder))
                     {
-                        Directory.CreateDirectory(Target + "\\" + szFolder);
+                        Directory.CreateDirectory(Target + System.IO.Path.DirectorySeparatorChar + szFolder);
                     }
                     //Write Data
                     FileStream fs = null;
                     if (Overwrite)
                     {
-                        fs = new FileStream(Target + "\\" + _HashList[fd.UniqueID], FileMode.Create);
+                        fs = new FileStream(Target + System.IO.Path.DirectorySeparatorChar + _HashList[fd.UniqueID], FileMode.Create);
                     }
                     else
                     {
                         try
                         {
-                            fs = new FileStream(Target + "\\" + _HashList[fd.UniqueID], FileMode.CreateNew);
+                            fs = new FileStream(Target + System.IO.Path.DirectorySeparatorChar + _HashList[fd.UniqueID], FileMode.CreateNew);
                         }
                         catch (IOException)
                         {
@@ -195,8 +195,8 @@ namespace WDFExtracter
 
         static bool IsInsideTarget(string Target, string RelativePath)
         {
-            string baseFull = System.IO.Path.GetFullPath(Target + "\\");
-            string full = System.IO.Path.GetFullPath(Target + "\\" + RelativePath);
+            string baseFull = System.IO.Path.GetFullPath(Target + System.IO.Path.DirectorySeparatorChar);
+            string full = System.IO.Path.GetFullPath(Target + System.IO.Path.DirectorySeparatorChar + RelativePath);
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }
 
