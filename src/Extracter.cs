@@ -51,6 +51,8 @@ namespace WDFExtracter
                             }
                         }
                     }
+                    fstream.Close();
+                    fstream.Dispose();
                 }
 
                 //Parse Other Files and Folders
@@ -78,6 +80,8 @@ namespace WDFExtracter
                                 }
                             }
                         }
+                        fstream.Close();
+                        fstream.Dispose();
                     }
                 }
                 return;

@@ -74,6 +74,10 @@ namespace WDFExtracter.Tests
         {
             Extracter.Extract(Target, Path.Combine(Client, "data.wdf"), false, ExtractMode.WDF);
             Assert.Equal(new[] { "data/Interface/Btn.dds=BTN", "data/interface/a.dds=A" }, Written());
+
+            //a second package in the same process: the ani and ini files were closed
+            Extracter.Extract(Target, Path.Combine(Client, "c3.wdf"), false, ExtractMode.WDF);
+            Assert.Equal(new[] { "c3/mesh/1.c3=MESH", "c3/texture/wall.dds=WALL", "data/Interface/Btn.dds=BTN", "data/interface/a.dds=A" }, Written());
         }
 
         [Fact]
