@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using WDFExtracter;
 using Xunit;
 
 namespace WDFExtracter.Tests
