@@ -122,79 +122,88 @@ namespace WDFExtracter
             FileStream fstream = null;
             if (Mode == ExtractMode.WDF) ConquerFolder = Path.Remove(Path.Length - Value[Value.Length - 1].Length);
             else ConquerFolder = Path.Remove(Path.Length - Value[Value.Length - 1].Length - Value[Value.Length - 2].Length - 1);
-            if (Mode == ExtractMode.WDF) { fstream = new FileStream(Path, FileMode.Open); PrepareHashList(string.Empty, Mode); }
-            else if (Mode == ExtractMode.ANI) { fstream = new FileStream(ConquerFolder + System.IO.Path.DirectorySeparatorChar + "data.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
-            else if (Mode == ExtractMode.INI) { fstream = new FileStream(ConquerFolder + System.IO.Path.DirectorySeparatorChar + "c3.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
-            BinaryReader br = new BinaryReader(fstream);
-            //File Header
-            FileHeader fh = new FileHeader();
-            fh.Identifier = br.ReadInt32();
-            fh.Count = br.ReadInt32();
-            fh.DataStore = br.ReadInt32();
-
-            _FileDataStore = new Dictionary<uint, FileData>(fh.Count);
-
-            br.BaseStream.Seek(fh.DataStore, SeekOrigin.Begin);
-            for (int i = 0; i < fh.Count; i++)
+            try
             {
-                if (Cancel) break;
-                FileData fd = new FileData();
-                fd.UniqueID = br.ReadUInt32();
-                fd.Offset = br.ReadInt32();
-                fd.Size = br.ReadInt32();
-                fd.Unknown = br.ReadInt32();
-                _FileDataStore.Add(fd.UniqueID, fd);
-            }
-            //Extract
-            double Progress = 1;
-            foreach (FileData fd in _FileDataStore.Values)
-            {
-                if (Cancel) break;
-                byte[] Filedata = new byte[fd.Size];
-                br.BaseStream.Seek(fd.Offset, SeekOrigin.Begin);
-                br.Read(Filedata, 0, fd.Size);
-                if (_HashList.ContainsKey(fd.UniqueID))
+                if (Mode == ExtractMode.WDF) { fstream = new FileStream(Path, FileMode.Open); PrepareHashList(string.Empty, Mode); }
+                else if (Mode == ExtractMode.ANI) { fstream = new FileStream(ConquerFolder + System.IO.Path.DirectorySeparatorChar + "data.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
+                else if (Mode == ExtractMode.INI) { fstream = new FileStream(ConquerFolder + System.IO.Path.DirectorySeparatorChar + "c3.wdf", FileMode.Open); PrepareHashList(Path, Mode); }
+                BinaryReader br = new BinaryReader(fstream);
+                //File Header
+                FileHeader fh = new FileHeader();
+                fh.Identifier = br.ReadInt32();
+                fh.Count = br.ReadInt32();
+                fh.DataStore = br.ReadInt32();
+
+                _FileDataStore = new Dictionary<uint, FileData>(fh.Count);
+
+                br.BaseStream.Seek(fh.DataStore, SeekOrigin.Begin);
+                for (int i = 0; i < fh.Count; i++)
                 {
-                    if (Percentage != null)
+                    if (Cancel) break;
+                    FileData fd = new FileData();
+                    fd.UniqueID = br.ReadUInt32();
+                    fd.Offset = br.ReadInt32();
+                    fd.Size = br.ReadInt32();
+                    fd.Unknown = br.ReadInt32();
+                    _FileDataStore.Add(fd.UniqueID, fd);
+                }
+                //Extract
+                double Progress = 1;
+                foreach (FileData fd in _FileDataStore.Values)
+                {
+                    if (Cancel) break;
+                    byte[] Filedata = new byte[fd.Size];
+                    br.BaseStream.Seek(fd.Offset, SeekOrigin.Begin);
+                    br.Read(Filedata, 0, fd.Size);
+                    if (_HashList.ContainsKey(fd.UniqueID))
                     {
-                        double perc = Progress / (double)_HashList.Values.Count;
-                        Percentage.Value = (int)(perc * 100d);
-                    }
-                    string szPath = _HashList[fd.UniqueID];
-                    if (!IsInsideTarget(Target, szPath)) continue;
-                    string[] szHashPath = szPath.Split('/');
-                    string szFolder = szPath.Remove(szPath.Length - szHashPath[szHashPath.Length - 1].Length);
-                    if (!Directory.Exists(Target + System.IO.Path.DirectorySeparatorChar + szFolder))
-                    {
-                        Directory.CreateDirectory(Target + System.IO.Path.DirectorySeparatorChar + szFolder);
-                    }
-                    //Write Data
-                    FileStream fs = null;
-                    if (Overwrite)
-                    {
-                        fs = new FileStream(Target + System.IO.Path.DirectorySeparatorChar + _HashList[fd.UniqueID], FileMode.Create);
-                    }
-                    else
-                    {
-                        try
+                        if (Percentage != null)
                         {
-                            fs = new FileStream(Target + System.IO.Path.DirectorySeparatorChar + _HashList[fd.UniqueID], FileMode.CreateNew);
+                            double perc = Progress / (double)_HashList.Values.Count;
+                            Percentage.Value = (int)(perc * 100d);
                         }
-                        catch (IOException)
+                        string szPath = _HashList[fd.UniqueID];
+                        if (!IsInsideTarget(Target, szPath)) continue;
+                        string[] szHashPath = szPath.Split('/');
+                        string szFolder = szPath.Remove(szPath.Length - szHashPath[szHashPath.Length - 1].Length);
+                        if (!Directory.Exists(Target + System.IO.Path.DirectorySeparatorChar + szFolder))
                         {
-                            continue;
+                            Directory.CreateDirectory(Target + System.IO.Path.DirectorySeparatorChar + szFolder);
                         }
+                        //Write Data
+                        FileStream fs = null;
+                        if (Overwrite)
+                        {
+                            fs = new FileStream(Target + System.IO.Path.DirectorySeparatorChar + _HashList[fd.UniqueID], FileMode.Create);
+                        }
+                        else
+                        {
+                            try
+                            {
+                                fs = new FileStream(Target + System.IO.Path.DirectorySeparatorChar + _HashList[fd.UniqueID], FileMode.CreateNew);
+                            }
+                            catch (IOException)
+                            {
+                                continue;
+                            }
+                        }
+                        BinaryWriter bw = new BinaryWriter(fs);
+                        CurrentFile = szPath.ToLower();
+                        bw.Write(Filedata);
+                        bw.Flush();
+                        bw.Close();
+                        Progress++;
                     }
-                    BinaryWriter bw = new BinaryWriter(fs);
-                    CurrentFile = szPath.ToLower();
-                    bw.Write(Filedata);
-                    bw.Flush();
-                    bw.Close();
-                    Progress++;
                 }
             }
-            fstream.Close();
-            fstream.Dispose();
+            finally
+            {
+                if (fstream != null)
+                {
+                    fstream.Close();
+                    fstream.Dispose();
+                }
+            }
         }
 
         static bool IsInsideTarget(string Target, string RelativePath)
