@@ -22,10 +22,10 @@ namespace WDFExtracter
         public static bool Cancel = false;
 
         //prepares all string representations of the packed file paths
-        static void PrepareHashList(string Target, ExtractMode Mode)
+        static void PrepareHashList(string Path, ExtractMode Mode)
         {
             _HashList = new Dictionary<uint, string>();
-            if (Target == string.Empty)
+            if (Path == string.Empty)
             {
                 foreach (string FilePath in Directory.GetFiles(Extracter.ConquerFolder + System.IO.Path.DirectorySeparatorChar + "ani"))
                 {
@@ -86,21 +86,21 @@ namespace WDFExtracter
                 }
                 return;
             }
-            FileStream stream = new FileStream(Target, FileMode.Open);
+            FileStream stream = new FileStream(Path, FileMode.Open);
             TextReader txtReader = new StreamReader(stream);
             string str = string.Empty;
             string strLink = string.Empty;
-            uint i = 0;
+            uint linkHash = 0;
             while ((str = txtReader.ReadLine()) != null)
             {
                 string[] Val = str.Split('=');
                 if (Val.Length >= 2)
                 {
                     strLink = Val[1];
-                    i = CalculateStringHash(strLink);
-                    if (!_HashList.ContainsKey(i))
+                    linkHash = CalculateStringHash(strLink);
+                    if (!_HashList.ContainsKey(linkHash))
                     {
-                        _HashList.Add(i, strLink);
+                        _HashList.Add(linkHash, strLink);
                     }
                 }
             }
