@@ -117,8 +117,7 @@ namespace WDFExtracter
         /// <param name="Mode">Specify what type of file you are extracting</param>
         public static void Extract(string Target, string Path, bool Overwrite, ExtractMode Mode)
         {
-            string str = Path;
-            string[] Value = str.Split(System.IO.Path.DirectorySeparatorChar);
+            string[] Value = Path.Split(System.IO.Path.DirectorySeparatorChar);
             FileStream fstream = null;
             if (Mode == ExtractMode.WDF) ConquerFolder = Path.Remove(Path.Length - Value[Value.Length - 1].Length);
             else ConquerFolder = Path.Remove(Path.Length - Value[Value.Length - 1].Length - Value[Value.Length - 2].Length - 1);
@@ -159,7 +158,7 @@ namespace WDFExtracter
                     {
                         if (Percentage != null)
                         {
-                            double perc = Progress / (double)_HashList.Values.Count;
+                            double perc = Progress / _HashList.Values.Count;
                             Percentage.Value = (int)(perc * 100d);
                         }
                         string szPath = _HashList[fd.UniqueID];
@@ -246,7 +245,7 @@ namespace WDFExtracter
                 eax_ = (uint)temp;
                 uint CF = (uint)(temp >> 32);
                 if (CF != 0) eax_ = eax_ + 1;
-                eax = (uint)eax + edi;
+                eax = eax + edi;
                 eax |= 0x804021;
                 eax &= 0x7DFEFBFF;
                 edi = eax_;
