@@ -113,7 +113,7 @@ namespace WDFExtracter
         /// </summary>
         /// <param name="Target">The directory to store all extracted files</param>
         /// <param name="Path">The file to extract</param>
-        /// <param name="Overwrite">Overwrite FileA if it exists</param>
+        /// <param name="Overwrite">Overwrite a file if it exists</param>
         /// <param name="Mode">Specify what type of file you are extracting</param>
         public static void Extract(string Target, string Path, bool Overwrite, ExtractMode Mode)
         {
